@@ -1,5 +1,6 @@
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Extensions.DependencyInjection;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -7,6 +8,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.UI;
 using H.NotifyIcon;
+#endif
 using DalroTo.ViewModels;
 using DalroTo.Models;
 using System;
@@ -29,6 +31,7 @@ namespace DalroTo.WinUI;
 public static class DesktopShell
 {
 	public const string TrayArgument = "--tray";
+#if WINDOWS
 
 	// Glyph'ы трея (Segoe Fluent Icons).
 	const string GlyphShield = "\uEA18";
@@ -268,4 +271,5 @@ public static class DesktopShell
 	static MainViewModel? Main => Services?.GetService<MainViewModel>();
 
 	static IServiceProvider? Services => Microsoft.Maui.IPlatformApplication.Current?.Services;
+#endif
 }
