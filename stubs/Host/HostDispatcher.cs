@@ -110,9 +110,10 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
 
     /// <summary>
     /// Waits until the UI queue is empty and has stayed quiet a moment (longer while async void
-    /// handlers are still running), or until the limit (default 10 s). Timer ticks do not count as work.
+    /// handlers are still running), until the limit (default 10 s), or until `until` holds.
+    /// Timer ticks do not count as work.
     /// </summary>
-    public void RunUntilIdle(TimeSpan? limit = null)
+    public void RunUntilIdle(TimeSpan? limit = null, Func<bool>? until = null)
     {
         if (!IsDispatchRequired)
         {
@@ -127,7 +128,7 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
             {
                 var now = _clock.ElapsedMilliseconds;
                 var quiet = Volatile.Read(ref _pendingAsync) > 0 ? 1000 : 50;
-                if (now >= end || (_queue.Count == 0 && !_busy && now - _lastWork >= quiet))
+                if (now >= end || until?.Invoke() == true || (_queue.Count == 0 && !_busy && now - _lastWork >= quiet))
                 {
                     return;
                 }
