@@ -80,6 +80,9 @@ public static class MauiProgram
         builder.Services.AddTransient<Views.RedeemPage>();
         builder.Services.AddTransient<ViewModels.OnboardingViewModel>();
         builder.Services.AddTransient<Views.OnboardingPage>();
+        // Ссылка на сервер из командной строки ждёт импорта до первой страницы.
+        if (Environment.GetCommandLineArgs().Skip(1).Select(Services.ProxyLink.ExtractFrom).FirstOrDefault(l => l is not null) is { } link)
+            Services.IncomingLinkService.Offer(link);
         return builder.Build();
     }
 }

@@ -394,6 +394,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
+    // Строка подписки — только когда доступ есть и известна дата окончания.
+    public bool ShowSubscription => IsReady && _catalog.DaysLeft is not null;
+
     /// <summary>
     /// Renew appears only within the three-day window and only when a purchase link exists.
     /// </summary>

@@ -1,0 +1,44 @@
+using System.IO;
+using System.Text.Json;
+using DalroTo.Models;
+using Microsoft.Maui.Storage;
+
+namespace DalroTo.Services;
+
+/// <summary>
+/// Серверы, которые пользователь добавил сам по ссылке. Хранятся отдельно от кэша кабинета;
+/// один профиль (ProxyLink.ProfileKey) — одна запись.
+/// </summary>
+public sealed class LocalServerStore
+{
+    private static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "imported_servers.json");
+
+    public List<ServerModel> Load()
+    {
+        List<ServerModel> servers;
+        try
+        {
+            servers = File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<List<ServerModel>>(File.ReadAllText(FilePath)) ?? []
+                : [];
+        }
+        catch
+        {
+            servers = [];
+        }
+        // IsImported is not serialized: everything in this file is imported.
+        servers.ForEach(s => s.IsImported = true);
+        return servers;
+    }
+
+    /// <summary>Adds the server unless one with the same profile is stored; false for a duplicate.</summary>
+    public bool Add(ServerModel server)
+    {
+        var servers = Load();
+        if (servers.Any(s => s.Key == server.Key))
+            return false;
+        servers.Add(server);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(servers));
+        return true;
+    }
+}
