@@ -210,7 +210,7 @@ public static class DesktopShell
 				// larger groups select the whole country.
 				if (entries.Count == 1)
 				{
-					catalog.Select(entries[0], connectNow: true);
+					catalog.Select(entries[0], connect: true);
 					return;
 				}
 				// Несколько серверов — выбирается страна целиком.
