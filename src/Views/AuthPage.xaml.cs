@@ -2,15 +2,7 @@ using DalroTo.ViewModels;
 
 namespace DalroTo.Views;
 
+// The constructor lives in AuthPage.2.xaml.cs.
 public partial class AuthPage : ContentPage
 {
-    /// <summary>
-    /// Page receives its view model by constructor injection.
-    /// </summary>
-    public AuthPage(LoginViewModel viewModel)
-    {
-        InitializeComponent();
-        // Set after InitializeComponent so bindings resolve against the built layout.
-        BindingContext = viewModel;
-    }
 }
