@@ -1,5 +1,6 @@
 using DalroTo.ViewModels;
 using DalroTo.Styles;
+using AnimationExtensions = DalroTo.Styles.AnimationExtensions; // MAUI has a class of the same name
 using Microsoft.Maui.Controls.Shapes;
 
 namespace DalroTo.Views;
