@@ -25,12 +25,7 @@ public partial class ConnectPage : ContentPage
 		_graph.Down = _vm.DownHistory;
 		_graph.Up = _vm.UpHistory;
 		_vm.PropertyChanged += OnVmChanged;
-		_vm.StatsUpdated += (_, _) =>
-		{
-			// Hidden graph skips redraw on each stats update.
-			if (GraphView.IsVisible)
-				GraphView.Invalidate();
-		};
+		_vm.StatsUpdated += OnDeviceStateChanged;
 		var show = Microsoft.Maui.Storage.Preferences.Default.Get("ShowSpeedGraph", false);
 		ShowGraph(show);
 		ReadyGrid.SizeChanged += OnReadyGridSizeChanged;
@@ -38,9 +33,9 @@ public partial class ConnectPage : ContentPage
 		if (DeviceInfo.Platform == DevicePlatform.WinUI)
 		{
 			QuickBlock.IsVisible = true;
-			_vm.Catalog.Servers.CollectionChanged += (_, _) => MainThread.BeginInvokeOnMainThread(FillQuickCountries);
-			_vm.Catalog.SelectionChanged += (_, _) => MainThread.BeginInvokeOnMainThread(FillQuickCountries);
-			MainScroll.SizeChanged += (_, _) => CenterVertically();
+			_vm.Catalog.Servers.CollectionChanged += OnNoLocationsChanged;
+			_vm.Catalog.SelectionChanged += OnDotNetEnvChanged;
+			MainScroll.SizeChanged += OnSizeChanged;
 			FillQuickCountries();
 		}
 		ApplyState();
