@@ -4,27 +4,26 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DalroTo.Tests;
 
-// Temporary, in the auth branch only: the registrations these tests need, as MauiProgram.cs
-// writes them. The shared AppServices (the program's own container) replaces it on merge.
+// Temporary until MauiProgram builds: the registrations the tests need, as MauiProgram.cs writes them.
 public static class AppServices
 {
-    static readonly IServiceProvider Provider = Build();
+    private static readonly IServiceProvider Services = new ServiceCollection()
+        .AddSingleton<SettingsService>()
+        .AddSingleton<AuthApiClient>()
+        .AddSingleton<ServerSyncService>()
+        .AddSingleton<VlessParserService>()
+        .AddSingleton<LocalServerStore>()
+        .AddSingleton<LatencyService>()
+        .AddSingleton<ServerCacheStore>()
+        .AddSingleton<AppConfigService>()
+        .AddSingleton<ServerCatalogService>()
+        .AddSingleton<ConnectReporter>()
+        .AddSingleton<Interfaces.IVpnService, WinUI.WindowsVpnService>()
+        .AddSingleton<MainViewModel>()
+        .AddTransient<LoginViewModel>()
+        .AddTransient<RedeemViewModel>()
+        .AddTransient<OnboardingViewModel>()
+        .BuildServiceProvider();
 
-    static IServiceProvider Build()
-    {
-        var services = new ServiceCollection();
-        services.AddSingleton<SettingsService>();
-        services.AddSingleton<AuthApiClient>();
-        services.AddSingleton<ServerSyncService>();
-        services.AddSingleton<LocalServerStore>();
-        services.AddSingleton<LatencyService>();
-        services.AddSingleton<ServerCacheStore>();
-        services.AddSingleton<ServerCatalogService>();
-        services.AddTransient<LoginViewModel>();
-        services.AddTransient<RedeemViewModel>();
-        services.AddTransient<OnboardingViewModel>();
-        return services.BuildServiceProvider();
-    }
-
-    public static T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+    public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 }
