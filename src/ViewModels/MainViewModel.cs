@@ -320,7 +320,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// InvalidOperationException messages are shown as they are. Every other exception is reported
     /// as a connectivity problem.
     /// </summary>
-    private static string FriendlyError(Exception exception) =>
+    internal static string FriendlyError(Exception exception) =>
         exception is InvalidOperationException ? exception.Message : "Нет связи с сервисом. Проверьте интернет и повторите.";
 
     // Плитки «что не работает», каждая — своя причина и своё действие.
@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    private static string DaysWord(int days)
+    internal static string DaysWord(int days)
     {
         // Russian plural rules: 1 and 21 take "день", 2 to 4 and 22 take "дня", and 11 to 14
         // always take "дней", as do 5 to 20.

@@ -5,9 +5,22 @@ using DalroTo.Services;
 
 namespace DalroTo.Views;
 
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Views\\AccountPage.xaml")]
 public partial class AccountPage : global::Microsoft.Maui.Controls.ContentPage
 {
+    private readonly AccountViewModel _vm;
+
+    public AccountPage(AccountViewModel vm)
+    {
+        InitializeComponent();
+        BindingContext = _vm = vm;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _ = _vm.RefreshAsync();
+    }
+
     /// <summary>
     /// Returns the Email property paired with true, or default (null, false) when there is no view
     /// model, so a caller can tell a missing context apart from an empty e-mail.
