@@ -23,6 +23,9 @@ public static class AppServices
         .AddTransient<LoginViewModel>()
         .AddTransient<RedeemViewModel>()
         .AddTransient<OnboardingViewModel>()
+        .AddTransient<DevicesViewModel>()
+        .AddTransient<AccountSettingsViewModel>()
+        .AddTransient<AccountViewModel>()
         .BuildServiceProvider();
 
     public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
