@@ -11,19 +11,6 @@ public partial class ServersPage : ContentPage
     /// </summary>
     CollectionView ServersList;
 
-    public ServersPage()
-    {
-        InitializeComponent();
-    }
-
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
-        // Fire-and-forget: the page appears without waiting for loading, and a failure of the
-        // returned task is not observed here.
-        _ = ((ServersViewModel)BindingContext).LoadAsync();
-    }
-
     /// <summary>
     /// Builds the whole page in code; emptyState and refreshView share row 2 and are shown
     /// oppositely by HasServers.

@@ -34,9 +34,4 @@ public partial class ServersPage : ContentPage
             _      => (LocalizationManager.Instance["ServersSlowest"],  Color.FromArgb(gray))
         };
     }
-
-    public ServersPage()
-    {
-        InitializeComponent();
-    }
 }
