@@ -41,4 +41,8 @@ public sealed class LocalServerStore
         File.WriteAllText(FilePath, JsonSerializer.Serialize(servers));
         return true;
     }
+
+    /// <summary>Drops the stored server with the same profile.</summary>
+    public void Remove(ServerModel server) =>
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(Load().Where(s => s.Key != server.Key).ToList()));
 }

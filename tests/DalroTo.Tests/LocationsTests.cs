@@ -1,0 +1,83 @@
+using DalroTo.Host;
+using DalroTo.Models;
+using DalroTo.Services;
+using DalroTo.ViewModels;
+using Microsoft.Maui;
+using Xunit;
+
+namespace DalroTo.Tests;
+
+/// <summary>The locations page's view model and adding a server by link.</summary>
+public class LocationsTests
+{
+    private static void Run(Action action)
+    {
+        HostPlatform.Invoke(action);
+        HostPlatform.RunUntilIdle();
+    }
+
+    private static void Add(string link)
+    {
+        var add = AppServices.Get<AddServerViewModel>();
+        Run(() => add.LinkText = link);
+        Assert.False(add.HasMessage);
+        Run(() => add.AddCommand.Execute(null));
+    }
+
+    [Fact]
+    public async Task CountriesFromTheSyncedCatalogSetTheHomeLocation()
+    {
+        var email = await TestEnvironment.NewAccountAsync();
+        TestEnvironment.Store.GrantAccess(email, DateTimeOffset.UtcNow.AddDays(30));
+        var main = AppServices.Get<MainViewModel>();
+        var vm = AppServices.Get<ServersViewModel>();
+        Run(() => vm.RefreshCommand.Execute(null));
+        Add("vless://0b6b3c2e-9a43-4a5e-8d7f-3c2b1a0f9e8d@127.0.0.1:24443?security=none&type=tcp#first");
+        Add("trojan://secret@127.0.0.1:24444?security=none&type=tcp#second");
+
+        Assert.Equal(["Локальный узел", ServerModel.ImportedCountry], vm.Countries.Select(g => g.Name));
+        var (account, imported) = (vm.Countries[0], vm.Countries[1]);
+        Assert.True(imported.HasChoice);
+
+        Run(() => vm.SelectAutoCommand.Execute(null));
+        Assert.True(vm.IsAuto);
+        Assert.Equal("Автовыбор", main.LocationTitle);
+
+        Run(() => vm.SelectCountryCommand.Execute(imported));
+        Assert.True(imported.IsSelected);
+        Assert.Equal(ServerModel.ImportedCountry, main.LocationTitle);
+
+        Run(() => vm.SelectCommand.Execute(account.Entries[0]));
+        Assert.True(account.IsSelected && account.Entries[0].IsSelected && !imported.IsSelected);
+        Assert.Equal("Локальный узел", main.LocationTitle);
+    }
+
+    [Fact]
+    public void AnImportedServerIsListedAndRemovedFromItsMenu()
+    {
+        var vm = AppServices.Get<ServersViewModel>();
+        Add("ss://YWVzOnB3@127.0.0.1:24445#third");
+        var server = vm.Countries.Single(g => g.Name == ServerModel.ImportedCountry).Entries.Single(s => s.Name == "third");
+
+        Run(() => vm.MoreCommand.Execute(server));
+        var host = (HostApp)IPlatformApplication.Current!;
+        Run(() => host.Dialogs.Answer("Удалить сервер"));
+        Assert.DoesNotContain(vm.Countries.SelectMany(g => g.Entries), s => s.Name == "third");
+        Assert.DoesNotContain(AppServices.Get<LocalServerStore>().Load(), s => s.Name == "third");
+    }
+
+    [Fact]
+    public void ABadLinkIsRefusedWithItsMessage()
+    {
+        var add = AppServices.Get<AddServerViewModel>();
+        var stored = AppServices.Get<LocalServerStore>().Load().Count;
+        const string error = "UUID в ссылке имеет неверный формат.";
+        Run(() => add.LinkText = "vless://not-a-uuid@v.example:443");
+        Assert.Equal(error, add.Message);
+        Assert.False(add.HasPreview);
+
+        Run(() => add.AddCommand.Execute(null));
+        Assert.Equal(error, add.Message);
+        Assert.Equal(stored, AppServices.Get<LocalServerStore>().Load().Count);
+    }
+}
