@@ -32,7 +32,11 @@ public static class AppServices
         return builder.Build();
     });
 
-    public static T Get<T>() where T : notnull => HostPlatform.Invoke(() => App.Services.GetRequiredService<T>());
+    public static T Get<T>() where T : notnull
+    {
+        var services = App.Services;
+        return HostPlatform.Invoke(() => services.GetRequiredService<T>());
+    }
 
     private sealed class ShellApp : Application
     {

@@ -112,7 +112,11 @@ public class CatalogTests
 
         Assert.True(await ImportFlow.ImportAsync($"Ключ: {link}#Мой — пользуйтесь", true));
         Assert.True(await ImportFlow.ImportAsync(link + "#Другое имя", true));
+        // With an app window open the refusal's alert would wait for an answer; without one it is only logged.
+        var application = Microsoft.Maui.Controls.Application.Current;
+        Microsoft.Maui.Controls.Application.Current = null;
         Assert.False(await ImportFlow.ImportAsync("https://example.com/", true));
+        Microsoft.Maui.Controls.Application.Current = application;
         IPlatformApplication.Current = saved;
 
         var imported = Assert.Single(catalog.Servers, s => s.VlessLink.StartsWith(link));

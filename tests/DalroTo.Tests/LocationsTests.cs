@@ -24,6 +24,9 @@ public class LocationsTests
         Run(() => add.AddCommand.Execute(null));
     }
 
+    private static string Node(string name, int port, int order) =>
+        $$"""{"name":"{{name}}","icon":"🇩🇪","sortOrder":{{order}},"vlessLink":"vless://0b6b3c2e-9a43-4a5e-8d7f-3c2b1a0f9e8d@127.0.0.1:{{port}}?security=none&type=tcp"}""";
+
     [Fact]
     public async Task CountriesFromTheSyncedCatalogSetTheHomeLocation()
     {
@@ -31,25 +34,28 @@ public class LocationsTests
         TestEnvironment.Store.GrantAccess(email, DateTimeOffset.UtcNow.AddDays(30));
         var main = AppServices.Get<MainViewModel>();
         var vm = AppServices.Get<ServersViewModel>();
-        Run(() => vm.RefreshCommand.Execute(null));
-        Add("vless://0b6b3c2e-9a43-4a5e-8d7f-3c2b1a0f9e8d@127.0.0.1:24443?security=none&type=tcp#first");
-        Add("trojan://secret@127.0.0.1:24444?security=none&type=tcp#second");
+        var servers = $"[{Node("Финляндия", 24441, 3)},{Node("Германия 2", 24442, 2)},{Node("Германия 1", 24443, 1)}]";
+        await CatalogTests.WithBackendFile("servers.json", servers, () =>
+        {
+            Run(() => vm.RefreshCommand.Execute(null));
+            return Task.CompletedTask;
+        });
 
-        Assert.Equal(["Локальный узел", ServerModel.ImportedCountry], vm.Countries.Select(g => g.Name));
-        var (account, imported) = (vm.Countries[0], vm.Countries[1]);
-        Assert.True(imported.HasChoice);
+        Assert.Equal(["Германия", "Финляндия"], vm.Countries.Select(g => g.Name).Where(n => n != ServerModel.ImportedCountry));
+        var (germany, finland) = (vm.Countries[0], vm.Countries[1]);
+        Assert.True(germany.HasChoice && !finland.HasChoice);
 
         Run(() => vm.SelectAutoCommand.Execute(null));
         Assert.True(vm.IsAuto);
         Assert.Equal("Автовыбор", main.LocationTitle);
 
-        Run(() => vm.SelectCountryCommand.Execute(imported));
-        Assert.True(imported.IsSelected);
-        Assert.Equal(ServerModel.ImportedCountry, main.LocationTitle);
+        Run(() => vm.SelectCountryCommand.Execute(germany));
+        Assert.True(germany.IsSelected && !vm.IsAuto);
+        Assert.Equal("Германия", main.LocationTitle);
 
-        Run(() => vm.SelectCommand.Execute(account.Entries[0]));
-        Assert.True(account.IsSelected && account.Entries[0].IsSelected && !imported.IsSelected);
-        Assert.Equal("Локальный узел", main.LocationTitle);
+        Run(() => vm.SelectCommand.Execute(germany.Entries[1]));
+        Assert.True(germany.IsSelected && germany.Entries[1].IsSelected && !germany.Entries[0].IsSelected);
+        Assert.Equal(germany.Entries[1].Name, main.LocationTitle);
     }
 
     [Fact]
