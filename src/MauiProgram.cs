@@ -9,17 +9,21 @@ public static class MauiProgram
     {
         // Called before the builder is created, so whatever it does happens before any service or
         // window exists.
+#if WINDOWS
         DesktopSingleInstance.EnsureFirstOrExit();
+#endif
         var builder = MauiApp.CreateBuilder();
         builder
             .UseMauiApp<App>()
             .ConfigureLifecycleEvents(events =>
             {
+#if WINDOWS
                 events.AddWindows(windows =>
                 {
                     // Runs for each native window as it is created.
                     windows.OnWindowCreated(DesktopShell.Attach);
                 });
+#endif
             })
             .ConfigureFonts(fonts =>
             {

@@ -151,7 +151,14 @@ public sealed class HostApp : IPlatformApplication
         {
             if (_hooked.Add(shell))
             {
-                shell.Navigated += (_, _) => Attach();
+                // CurrentState changes with every navigation, also where Navigated is not raised.
+                shell.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(Shell.CurrentState))
+                    {
+                        Attach();
+                    }
+                };
             }
             if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
             {

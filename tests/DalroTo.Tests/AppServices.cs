@@ -1,32 +1,16 @@
-using DalroTo.Services;
-using DalroTo.ViewModels;
+using DalroTo.Host;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalroTo.Tests;
 
-// Temporary until MauiProgram builds: the registrations the tests need, as MauiProgram.cs writes them.
+/// <summary>The program itself, started on the host stand-in: services and view models come from its container.</summary>
 public static class AppServices
 {
-    private static readonly IServiceProvider Services = new ServiceCollection()
-        .AddSingleton<SettingsService>()
-        .AddSingleton<AuthApiClient>()
-        .AddSingleton<ServerSyncService>()
-        .AddSingleton<VlessParserService>()
-        .AddSingleton<LocalServerStore>()
-        .AddSingleton<LatencyService>()
-        .AddSingleton<ServerCacheStore>()
-        .AddSingleton<AppConfigService>()
-        .AddSingleton<ServerCatalogService>()
-        .AddSingleton<ConnectReporter>()
-        .AddSingleton<Interfaces.IVpnService, WinUI.WindowsVpnService>()
-        .AddSingleton<MainViewModel>()
-        .AddTransient<LoginViewModel>()
-        .AddTransient<RedeemViewModel>()
-        .AddTransient<OnboardingViewModel>()
-        .AddTransient<DevicesViewModel>()
-        .AddTransient<AccountSettingsViewModel>()
-        .AddTransient<AccountViewModel>()
-        .BuildServiceProvider();
+    public static readonly HostApp App = HostApp.Start(MauiProgram.CreateMauiApp);
 
-    public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+    public static T Get<T>() where T : notnull
+    {
+        var services = App.Services;
+        return HostPlatform.Invoke(() => services.GetRequiredService<T>());
+    }
 }
