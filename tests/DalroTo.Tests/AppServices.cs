@@ -8,6 +8,9 @@ public static class AppServices
 {
     public static readonly HostApp App = HostApp.Start(MauiProgram.CreateMauiApp);
 
+    /// <summary>What the screen showed right after the first start, before any test acted.</summary>
+    public static readonly string StartScreen = App.Render();
+
     public static T Get<T>() where T : notnull
     {
         var services = App.Services;

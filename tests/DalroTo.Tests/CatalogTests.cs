@@ -1,7 +1,6 @@
 using DalroTo.Models;
 using DalroTo.Services;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui;
+using DalroTo.Host;
 using Xunit;
 
 namespace DalroTo.Tests;
@@ -95,29 +94,21 @@ public class CatalogTests
         new ServerCacheStore().Clear();
     }
 
-    sealed class App(IServiceProvider services) : IPlatformApplication
-    {
-        public IServiceProvider Services => services;
-        public IApplication Application => null!;
-    }
-
     [Fact]
     public async Task ALinkImportedTwiceIsKeptOnceAndSelected()
     {
-        var catalog = NewCatalog();
-        var saved = IPlatformApplication.Current;
-        IPlatformApplication.Current = new App(new ServiceCollection()
-            .AddSingleton(new LocalServerStore()).AddSingleton(catalog).BuildServiceProvider());
+        var catalog = AppServices.Get<ServerCatalogService>();
         const string link = "vless://0b5e6c1a-9d7f-4e2b-8a3c-5f6e7d8c9b0a@127.0.0.1:24443?security=none&type=tcp";
+        static Task<bool> Import(string text) => HostPlatform.Invoke(() => ImportFlow.ImportAsync(text, true));
 
-        Assert.True(await ImportFlow.ImportAsync($"Ключ: {link}#Мой — пользуйтесь", true));
-        Assert.True(await ImportFlow.ImportAsync(link + "#Другое имя", true));
-        // With an app window open the refusal's alert would wait for an answer; without one it is only logged.
-        var application = Microsoft.Maui.Controls.Application.Current;
-        Microsoft.Maui.Controls.Application.Current = null;
-        Assert.False(await ImportFlow.ImportAsync("https://example.com/", true));
-        Microsoft.Maui.Controls.Application.Current = application;
-        IPlatformApplication.Current = saved;
+        Assert.True(await Import($"Ключ: {link}#Мой — пользуйтесь"));
+        Assert.True(await Import(link + "#Другое имя"));
+        // A link that cannot be used is refused with an alert.
+        var refused = Import("https://example.com/");
+        HostPlatform.RunUntilIdle();
+        Assert.Contains("Не удалось добавить сервер", AppServices.App.Render());
+        AppServices.App.Execute("OK");
+        Assert.False(await refused);
 
         var imported = Assert.Single(catalog.Servers, s => s.VlessLink.StartsWith(link));
         Assert.Equal("Мой", imported.Name);

@@ -52,11 +52,7 @@ public class ConnectTests : IClassFixture<NodeFixture>
 
     private readonly IVpnService _vpn = AppServices.Get<IVpnService>();
     private readonly ServerCatalogService _catalog = AppServices.Get<ServerCatalogService>();
-    private readonly MainViewModel _vm = HostPlatform.Invoke(() =>
-    {
-        Application.Current ??= new Application();
-        return AppServices.Get<MainViewModel>();
-    });
+    private readonly MainViewModel _vm = AppServices.Get<MainViewModel>();
     private string _email = "";
 
     private static int FreePort()

@@ -5,7 +5,6 @@ using DalroTo.ViewModels;
 using DalroTo.Views;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Storage;
 using Xunit;
 
@@ -15,17 +14,6 @@ public class HomePageTests
 {
     // Each home state's block, told by the button only it has.
     private static readonly string[] Blocks = ["Войти", "Подтвердить", "Ввести код доступа", "Включить защиту"];
-
-    // App.xaml.cs can't be built yet (it needs AppShell and its pages): the page gets App.xaml's
-    // dictionaries, each made from its compiled XAML as App.xaml's Source does, and its converter.
-    static HomePageTests() => HostPlatform.Invoke(() =>
-    {
-        Application.Current = new Application();
-        foreach (var path in new[] { "Resources/Styles/Colors.xaml", "Resources/Styles/Styles.xaml" })
-            Application.Current.Resources.MergedDictionaries.Add((ResourceDictionary)Activator.CreateInstance(
-                typeof(ConnectPage).Assembly.GetCustomAttributes<XamlResourceIdAttribute>().Single(a => a.Path == path).Type)!);
-        Application.Current.Resources.Add("InvertBool", new Converters.InvertBool());
-    });
 
     private static ConnectPage NewPage() => HostPlatform.Invoke(() => new ConnectPage(AppServices.Get<MainViewModel>()));
 

@@ -4,8 +4,6 @@ using DalroTo.Interfaces;
 using DalroTo.Services;
 using DalroTo.ViewModels;
 using DalroTo.WinUI;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui;
 using Xunit;
 
 namespace DalroTo.Tests;
@@ -35,20 +33,11 @@ public class SettingsTests
         (second.Dns, second.DebugLog, second.RuDirect, second.SplitApps) = ("cloudflare", false, true, []);
     }
 
-    sealed class App(IServiceProvider services) : IPlatformApplication
-    {
-        public IServiceProvider Services => services;
-        public IApplication Application => null!;
-    }
-
     // The page builds its view model with new SettingsViewModel(): services come from the running app.
     static SettingsViewModel NewSettingsViewModel()
     {
-        var saved = IPlatformApplication.Current;
-        IPlatformApplication.Current = new App(new ServiceCollection()
-            .AddSingleton(AppServices.Get<SettingsService>()).AddSingleton(AppServices.Get<IVpnService>()).BuildServiceProvider());
-        try { return new SettingsViewModel(); }
-        finally { IPlatformApplication.Current = saved; }
+        _ = AppServices.App;
+        return HostPlatform.Invoke(() => new SettingsViewModel());
     }
 
     [Fact]
