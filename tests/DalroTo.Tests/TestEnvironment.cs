@@ -37,6 +37,8 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("DOBERMAN_API_URL", $"http://127.0.0.1:{port}/");
         HostPlatform.Install();
         Backend = Backend.StartAsync($"http://127.0.0.1:{port}").GetAwaiter().GetResult();
+        // The program starts here, off the UI thread: its start waits for that thread to go idle.
+        _ = AppServices.App;
         // A connect still going when the tests end (QuickConnect reaches the shared MainViewModel)
         // must not leave the core holding the fixed ports: stop it as the app does on exit.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => ((WinUI.WindowsVpnService)AppServices.Get<Interfaces.IVpnService>()).StopOnExit();
