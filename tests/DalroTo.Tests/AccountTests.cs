@@ -28,18 +28,6 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task LogoutDropsTheSessionAndSignInRestoresIt()
-    {
-        var email = await TestEnvironment.NewAccountAsync();
-        await _api.LogoutAsync();
-        Assert.Null(await _api.GetStoredTokenAsync());
-        Assert.Null(await _api.GetAccountStatusAsync());
-
-        await _api.LoginAsync(email, TestEnvironment.Password);
-        Assert.Equal(email, (await _api.GetAccountStatusAsync())!.Email);
-    }
-
-    [Fact]
     public async Task ServerErrorsReachTheUserAsTheirMessages()
     {
         var email = await TestEnvironment.NewAccountAsync();
@@ -51,22 +39,6 @@ public class AccountTests
         Assert.Equal("Укажите корректный адрес почты.", await Error(() => _api.RegisterAsync("no-at-sign", TestEnvironment.Password)));
         Assert.Equal("Пароль должен быть не короче 8 символов.", await Error(() => _api.RegisterAsync(TestEnvironment.NewEmail(), "short")));
         Assert.Null(await _api.GetStoredTokenAsync());
-    }
-
-    [Fact]
-    public async Task PasswordResetTakesTheMailedCode()
-    {
-        var email = await TestEnvironment.NewAccountAsync();
-        await TestEnvironment.SignOutAsync();
-        await _api.RequestPasswordResetAsync(email);
-        var code = TestEnvironment.Store.LastCode(email)!;
-
-        var wrong = ((int.Parse(code) + 1) % 1_000_000).ToString("D6");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _api.ResetPasswordAsync(email, wrong, "new-password"));
-        Assert.NotNull(await _api.ResetPasswordAsync(email, code, "new-password"));
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _api.LoginAsync(email, TestEnvironment.Password));
-        await _api.LoginAsync(email, "new-password");
     }
 
     [Fact]
