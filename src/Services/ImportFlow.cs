@@ -18,11 +18,9 @@ public static class ImportFlow
         string? error;
         try
         {
-            var services = IPlatformApplication.Current?.Services;
-            var store = services?.GetService<LocalServerStore>();
-            var catalog = services?.GetService<ServerCatalogService>();
-            if (store is null || catalog is null)
-                return false;
+            var services = IPlatformApplication.Current!.Services;
+            var store = services.GetRequiredService<LocalServerStore>();
+            var catalog = services.GetRequiredService<ServerCatalogService>();
             if (ProxyLink.TryParse(link, out var parsed, out error))
             {
                 var server = new ServerModel

@@ -31,15 +31,14 @@ public sealed class LocalServerStore
         return servers;
     }
 
-    /// <summary>Adds the server unless one with the same profile is stored; false for a duplicate.</summary>
-    public bool Add(ServerModel server)
+    /// <summary>Adds the server unless one with the same profile is stored.</summary>
+    public void Add(ServerModel server)
     {
         var servers = Load();
         if (servers.Any(s => s.Key == server.Key))
-            return false;
+            return;
         servers.Add(server);
         File.WriteAllText(FilePath, JsonSerializer.Serialize(servers));
-        return true;
     }
 
     /// <summary>Drops the stored server with the same profile.</summary>

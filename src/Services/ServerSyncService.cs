@@ -10,7 +10,7 @@ public sealed record DeviceLimitDetails(int Max, IReadOnlyList<DeviceItem> Devic
 
 /// <summary>
 /// One answer of the server sync. Servers is filled for Ready only; ExpiresAt and ProvisionedAt
-/// come with a 200 answer, Message and UnconfirmedEmail with a refusal.
+/// come with a 200 answer, Message and UnconfirmedEmail with a 403.
 /// </summary>
 public sealed record SyncResult(
     HomeState State,
@@ -55,7 +55,7 @@ public sealed class ServerSyncService
                         Message: denied?.Message, UnconfirmedEmail: denied?.UnconfirmedEmail);
                 case HttpStatusCode.Conflict:
                     var limit = await response.Content.ReadFromJsonAsync<LimitPayload>(Web);
-                    return new SyncResult(HomeState.DeviceLimit, [], Message: limit?.Message,
+                    return new SyncResult(HomeState.DeviceLimit, [],
                         DeviceLimit: new DeviceLimitDetails(limit?.Max ?? 0, limit?.Devices ?? []));
                 default:
                     ConnectLog.Add($"Список серверов: ответ {(int)response.StatusCode}");
@@ -71,5 +71,5 @@ public sealed class ServerSyncService
 
     private sealed record ServersPayload(List<ServerModel>? Servers, DateTimeOffset? ExpiresAt, DateTimeOffset? ProvisionedAt);
     private sealed record DeniedPayload(string? Message, string? UnconfirmedEmail);
-    private sealed record LimitPayload(string? Message, int Max, List<DeviceItem>? Devices);
+    private sealed record LimitPayload(int Max, List<DeviceItem>? Devices);
 }

@@ -69,12 +69,6 @@ public sealed class WindowsVpnService : IVpnService
         // The previous core holds the fixed ports.
         StopOnExit();
         LastFailureReason = null;
-        // Another program on the fixed port would answer in the core's place.
-        if (await AcceptsAsync(DesktopProxy.HttpPort, cancellationToken))
-        {
-            LastFailureReason = $"Порт {DesktopProxy.HttpPort} занят другой программой. Закройте её и подключитесь снова.";
-            throw new VpnUserFacingException(LastFailureReason);
-        }
 
         var core = new Process
         {
@@ -110,16 +104,8 @@ public sealed class WindowsVpnService : IVpnService
         }
         core.Exited += (_, _) => OnCoreExited(core, () => Reason(true));
 
+        core.Start();
         lock (_gate) _core = core;
-        try
-        {
-            core.Start();
-        }
-        catch
-        {
-            lock (_gate) _core = null;
-            throw;
-        }
         core.BeginOutputReadLine();
         core.BeginErrorReadLine();
 
@@ -290,8 +276,7 @@ public sealed class WindowsVpnService : IVpnService
             var proxy = vars.RootElement.GetProperty("stats").GetProperty("outbound").GetProperty("proxy");
             return new TrafficTotals(proxy.GetProperty("uplink").GetInt64(), proxy.GetProperty("downlink").GetInt64());
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException
-                                       or KeyNotFoundException or InvalidOperationException or FormatException)
+        catch (Exception)
         {
             return null;
         }
