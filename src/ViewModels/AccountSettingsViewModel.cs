@@ -1,16 +1,13 @@
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using DalroTo.Services;
 
 namespace DalroTo.ViewModels;
 
 /// <summary>Настройки аккаунта: смена пароля, вход на сайте и удаление аккаунта.</summary>
-public sealed class AccountSettingsViewModel : INotifyPropertyChanged
+public sealed class AccountSettingsViewModel : FormViewModel
 {
     private readonly AuthApiClient _auth;
     private readonly ServerCatalogService _catalog;
@@ -19,9 +16,6 @@ public sealed class AccountSettingsViewModel : INotifyPropertyChanged
     private string _newPassword = string.Empty;
     private string _newPasswordConfirm = string.Empty;
     private string _deletePassword = string.Empty;
-    private string _message = string.Empty;
-    private bool _isMessageError;
-    private bool _isBusy;
 
     public ICommand ChangePasswordCommand { get; }
     public ICommand WebLoginCommand { get; }
@@ -76,39 +70,7 @@ public sealed class AccountSettingsViewModel : INotifyPropertyChanged
         }
     }
 
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set
-        {
-            _isBusy = value;
-            OnPropertyChanged();
-        }
-    }
-
-    public string Message
-    {
-        get => _message;
-        private set
-        {
-            _message = value;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasMessage));
-        }
-    }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(Message);
-
-    public Color MessageColor => _isMessageError ? Color.FromArgb("#E0503A") : Color.FromArgb("#2FD08A");
-
-    private void SetMessage(string text, bool isError)
-    {
-        _isMessageError = isError;
-        OnPropertyChanged(nameof(MessageColor));
-        Message = text;
-    }
-
-    public async Task ChangePasswordAsync()
+    private async Task ChangePasswordAsync()
     {
         if (IsBusy) return;
         string? error = CurrentPassword.Length == 0 ? "Введите текущий пароль."
@@ -159,7 +121,7 @@ public sealed class AccountSettingsViewModel : INotifyPropertyChanged
     }
 
     /// <summary>Удаляет аккаунт по паролю; затем приложение выходит из него и возвращается в профиль.</summary>
-    public async Task DeleteAccountAsync()
+    private async Task DeleteAccountAsync()
     {
         if (IsBusy) return;
         if (DeletePassword.Length == 0)
@@ -187,9 +149,4 @@ public sealed class AccountSettingsViewModel : INotifyPropertyChanged
         if (Shell.Current is { } shell)
             await shell.GoToAsync("//account");
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

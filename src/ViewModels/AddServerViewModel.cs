@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using DalroTo.Services;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -11,12 +9,10 @@ namespace DalroTo.ViewModels;
 /// Свой сервер по ссылке: ссылка разбирается сразу при вводе, сохраняется через ImportFlow и
 /// появляется в локациях в разделе «Добавленные вами».
 /// </summary>
-public sealed class AddServerViewModel : INotifyPropertyChanged
+public sealed class AddServerViewModel : FormViewModel
 {
     private string _linkText = string.Empty;
     private ProxyLink? _parsed;
-    private string _message = string.Empty;
-    private bool _isBusy;
 
     public AddServerViewModel()
     {
@@ -43,29 +39,6 @@ public sealed class AddServerViewModel : INotifyPropertyChanged
     public string PreviewName => _parsed?.Name ?? string.Empty;
 
     public string PreviewDetails => _parsed is null ? string.Empty : $"{_parsed.ProtocolLabel} · {_parsed.Endpoint}";
-
-    public string Message
-    {
-        get => _message;
-        private set
-        {
-            _message = value;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasMessage));
-        }
-    }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(_message);
-
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set
-        {
-            _isBusy = value;
-            OnPropertyChanged();
-        }
-    }
 
     /// <summary>Разбирает ссылку; пустое поле — без ошибки, плохая ссылка — её текст ошибки.</summary>
     private bool Parse()
@@ -103,9 +76,4 @@ public sealed class AddServerViewModel : INotifyPropertyChanged
             IsBusy = false;
         }
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

@@ -1,27 +1,21 @@
 using System;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using DalroTo.Interfaces;
 using DalroTo.Services;
 
 namespace DalroTo.ViewModels;
 
 /// <summary>Диагностика: журнал подключений и ядра, и он же — отчёт в поддержку вместе с сообщением.</summary>
-public sealed class DiagnosticsViewModel : INotifyPropertyChanged
+public sealed class DiagnosticsViewModel : FormViewModel
 {
     private readonly IVpnService _vpnService;
     private readonly AuthApiClient _auth;
 
     private string _supportMessage = string.Empty;
-    private string _message = string.Empty;
-    private bool _isMessageError;
-    private bool _isBusy;
 
     public ICommand SendCommand { get; }
 
@@ -44,38 +38,6 @@ public sealed class DiagnosticsViewModel : INotifyPropertyChanged
             _supportMessage = value;
             OnPropertyChanged();
         }
-    }
-
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set
-        {
-            _isBusy = value;
-            OnPropertyChanged();
-        }
-    }
-
-    public string Message
-    {
-        get => _message;
-        private set
-        {
-            _message = value;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasMessage));
-        }
-    }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(Message);
-
-    public Color MessageColor => _isMessageError ? Color.FromArgb("#E0503A") : Color.FromArgb("#2FD08A");
-
-    private void SetMessage(string text, bool isError)
-    {
-        _isMessageError = isError;
-        OnPropertyChanged(nameof(MessageColor));
-        Message = text;
     }
 
     private string BuildReport()
@@ -122,19 +84,11 @@ public sealed class DiagnosticsViewModel : INotifyPropertyChanged
         }
         catch (Exception exception)
         {
-            // As on the home screen: server texts as they are, anything else is a connection problem.
-            SetMessage(exception is InvalidOperationException
-                ? exception.Message
-                : "Нет связи с сервисом. Проверьте интернет и повторите.", true);
+            SetMessage(MainViewModel.FriendlyError(exception), true);
         }
         finally
         {
             IsBusy = false;
         }
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using DalroTo.Services;
@@ -7,7 +5,7 @@ using DalroTo.Services;
 namespace DalroTo.ViewModels;
 
 /// <summary>Экран «Вход»: вход, регистрация и восстановление пароля по коду из письма.</summary>
-public sealed class LoginViewModel : INotifyPropertyChanged
+public sealed class LoginViewModel : FormViewModel
 {
     private enum Mode { Login, Register, ForgotRequest, ForgotReset }
 
@@ -15,13 +13,11 @@ public sealed class LoginViewModel : INotifyPropertyChanged
     private readonly ServerCatalogService _catalog;
 
     private Mode _mode = Mode.Login;
-    private bool _isBusy;
     private bool _passwordHidden = true;
     private string _email = string.Empty;
     private string _password = string.Empty;
     private string _passwordConfirm = string.Empty;
     private string _resetCode = string.Empty;
-    private string _message = string.Empty;
 
     public ICommand SetLoginModeCommand { get; }
     public ICommand SetRegisterModeCommand { get; }
@@ -116,29 +112,6 @@ public sealed class LoginViewModel : INotifyPropertyChanged
 
     public string RevealIcon => _passwordHidden ? "ПОКАЗАТЬ" : "СКРЫТЬ";
 
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set
-        {
-            _isBusy = value;
-            OnPropertyChanged();
-        }
-    }
-
-    public string Message
-    {
-        get => _message;
-        private set
-        {
-            _message = value;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasMessage));
-        }
-    }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(_message);
-
     private void SetMode(Mode mode)
     {
         _mode = mode;
@@ -169,7 +142,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged
     private async Task SubmitAsync()
     {
         // The button stays enabled while busy, so a second tap is ignored here.
-        if (_isBusy) return;
+        if (IsBusy) return;
 
         string email = Email.Trim();
         string code = new(ResetCode.Where(char.IsDigit).ToArray());
@@ -208,7 +181,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged
         }
         catch (Exception exception)
         {
-            Message = FriendlyError(exception);
+            Message = MainViewModel.FriendlyError(exception);
             return;
         }
         finally
@@ -221,12 +194,4 @@ public sealed class LoginViewModel : INotifyPropertyChanged
             await shell.GoToAsync("..");
         }
     }
-
-    private static string FriendlyError(Exception exception) =>
-        exception is InvalidOperationException ? exception.Message : "Нет связи с сервисом. Проверьте интернет и повторите.";
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

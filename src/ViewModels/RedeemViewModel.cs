@@ -1,22 +1,16 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using DalroTo.Services;
 
 namespace DalroTo.ViewModels;
 
 /// <summary>Экран «Код доступа»: активация кода, полученного при покупке.</summary>
-public sealed class RedeemViewModel : INotifyPropertyChanged
+public sealed class RedeemViewModel : FormViewModel
 {
     private readonly AuthApiClient _auth;
     private readonly ServerCatalogService _catalog;
 
     private string _code = string.Empty;
-    private string _message = string.Empty;
-    private bool _isMessageError;
-    private bool _isBusy;
 
     public ICommand SubmitCommand { get; }
     public ICommand BuyCommand { get; }
@@ -39,43 +33,11 @@ public sealed class RedeemViewModel : INotifyPropertyChanged
         }
     }
 
-    public bool IsBusy
-    {
-        get => _isBusy;
-        private set
-        {
-            _isBusy = value;
-            OnPropertyChanged();
-        }
-    }
-
-    public string Message
-    {
-        get => _message;
-        private set
-        {
-            _message = value;
-            OnPropertyChanged();
-            OnPropertyChanged(nameof(HasMessage));
-        }
-    }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(_message);
-
-    public Color MessageColor => _isMessageError ? Color.FromArgb("#E0503A") : Color.FromArgb("#2FD08A");
-
     public bool HasBuy => AppLinks.HasBuy;
-
-    private void SetMessage(string text, bool isError)
-    {
-        _isMessageError = isError;
-        OnPropertyChanged(nameof(MessageColor));
-        Message = text;
-    }
 
     private async Task SubmitAsync()
     {
-        if (_isBusy) return;
+        if (IsBusy) return;
 
         string code = Code.Trim();
         if (code.Length == 0)
@@ -94,18 +56,11 @@ public sealed class RedeemViewModel : INotifyPropertyChanged
         }
         catch (Exception exception)
         {
-            SetMessage(exception is InvalidOperationException
-                ? exception.Message
-                : "Нет связи с сервисом. Проверьте интернет и повторите.", true);
+            SetMessage(MainViewModel.FriendlyError(exception), true);
         }
         finally
         {
             IsBusy = false;
         }
     }
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

@@ -1,5 +1,7 @@
+using DalroTo.Host;
 using DalroTo.Services;
 using DalroTo.ViewModels;
+using Microsoft.Maui;
 using Xunit;
 
 namespace DalroTo.Tests;
@@ -9,6 +11,12 @@ public class AccountPageTests
 {
     readonly AuthApiClient _api = new();
     readonly ServerCatalogService _catalog = AppServices.Get<ServerCatalogService>();
+
+    static void Run(Action action)
+    {
+        HostPlatform.Invoke(action);
+        HostPlatform.RunUntilIdle();
+    }
 
     [Fact]
     public async Task AccountTabShowsTheGuestThenTheAccountAndLogsOut()
@@ -42,11 +50,11 @@ public class AccountPageTests
         vm.CurrentPassword = TestEnvironment.Password;
         vm.NewPassword = "new-password";
         vm.NewPasswordConfirm = "other-password";
-        await vm.ChangePasswordAsync();
+        Run(() => vm.ChangePasswordCommand.Execute(null));
         Assert.Equal("Пароли не совпадают.", vm.Message);
 
         vm.NewPasswordConfirm = "new-password";
-        await vm.ChangePasswordAsync();
+        Run(() => vm.ChangePasswordCommand.Execute(null));
         Assert.Equal("Пароль изменён.", vm.Message);
         // The session goes on with the token the change returned.
         Assert.Equal(email, (await _api.GetAccountStatusAsync())!.Email);
@@ -62,12 +70,12 @@ public class AccountPageTests
         var email = await TestEnvironment.NewAccountAsync();
         var vm = AppServices.Get<AccountSettingsViewModel>();
         vm.DeletePassword = "wrong-password";
-        await vm.DeleteAccountAsync();
+        Run(() => vm.DeleteAccountCommand.Execute(null));
         Assert.Equal("Неверный пароль.", vm.Message);
         Assert.NotNull(await _api.GetStoredTokenAsync());
 
         vm.DeletePassword = TestEnvironment.Password;
-        await vm.DeleteAccountAsync();
+        Run(() => vm.DeleteAccountCommand.Execute(null));
         Assert.Null(await _api.GetStoredTokenAsync());
         Assert.Equal(HomeState.Guest, _catalog.State);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _api.LoginAsync(email, TestEnvironment.Password));
@@ -88,7 +96,8 @@ public class AccountPageTests
         var laptop = Assert.Single(vm.Devices);
         Assert.False(laptop.IsCurrent);
 
-        await vm.RemoveAsync(laptop);
+        Run(() => vm.RemoveCommand.Execute(laptop));
+        Run(() => ((HostApp)IPlatformApplication.Current!).Dialogs.Answer("Отвязать"));
         Assert.Equal(HomeState.Ready, _catalog.State);
         Assert.True(Assert.Single(vm.Devices).IsCurrent);
     }
