@@ -95,18 +95,9 @@ public sealed class ServersViewModel : INotifyPropertyChanged
 
     public bool IsNoSubscription => _catalog.State == HomeState.NoSubscription;
 
-    public string NoSubscriptionHint
-    {
-        get
-        {
-            if (_catalog.UnconfirmedEmail is { } email)
-                return $"Подтвердите почту {email} кодом из письма на главном экране — и включится пробный день.";
-            string? message = _catalog.AccessDeniedMessage;
-            return string.IsNullOrEmpty(message) || message == "Подписка не активна."
-                ? "У вас пока нет активной подписки. Введите код, который вы получили при покупке, или оформите подписку."
-                : message;
-        }
-    }
+    public string NoSubscriptionHint => _catalog.UnconfirmedEmail is { } email
+        ? $"Подтвердите почту {email} кодом из письма на главном экране — и включится пробный день."
+        : _main.NoSubscriptionText;
 
     public bool HasBuy => AppLinks.HasBuy;
 
