@@ -1,6 +1,7 @@
 // Backend stand-in: the HTTP routes of the stand-in for the Doberman API server, as the client's
 // AuthApiClient calls them, plus the server-list sync (GET api/account/servers). State lives in
 // BackendStore; app config and servers come from appconfig.json and servers.json beside it.
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using static DalroTo.Api.BackendStore;
@@ -37,7 +38,9 @@ public sealed class Backend
     static readonly Regex EmailPattern = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
     const string NoSubscription = "Подписка не активна.";
 
-    static string Beside(string file) => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, file));
+    // The data files beside it start with a comment that says what they are.
+    static JsonNode? Beside(string file) => JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, file)),
+        null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
 
     static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
 
@@ -100,15 +103,14 @@ public sealed class Backend
                 return invalid;
             if (store.Accounts.ContainsKey(email))
                 return Error(409, "Аккаунт с такой почтой уже существует.");
-            var account = new Account { Email = email, Salt = [], Hash = [] };
-            SetPassword(account, body.Password!);
+            var account = new Account { Email = email, Password = body.Password! };
             store.Accounts[email] = account;
             account.ConfirmCode = store.Mail(email, "код подтверждения");
             return Signed(account);
         }));
 
         app.MapPost("api/auth/login", (Creds body) => Anonymous(() =>
-            store.Accounts.TryGetValue(Normalize(body.Email), out var account) && PasswordMatches(account, body.Password)
+            store.Accounts.TryGetValue(Normalize(body.Email), out var account) && account.Password == body.Password
                 ? Signed(account)
                 : Error(401, "Неверная почта или пароль.")));
 
@@ -130,7 +132,7 @@ public sealed class Backend
                 return Error(400, "Неверный или устаревший код.");
             if (Invalid(("newPassword", PasswordError(body.NewPassword))) is { } invalid)
                 return invalid;
-            SetPassword(account, body.NewPassword!);
+            account.Password = body.NewPassword!;
             account.ResetCode = null;
             store.RevokeTokens(account);
             return Signed(account);
@@ -190,45 +192,33 @@ public sealed class Backend
             return Results.Ok(new { expiresAt = account.ExpiresAt, planType = account.PlanType });
         }));
 
-        app.MapPost("api/account/telegram-link-code", (HttpContext ctx) => Authorized(ctx, account =>
-        {
-            var code = RandomToken(4);
-            store.TelegramCodes[code] = account;
-            return Results.Ok(new { code, expiresInSeconds = 600 });
-        }));
+        // The Telegram bot that takes this code is not part of the stand-in.
+        app.MapPost("api/account/telegram-link-code", (HttpContext ctx) => Authorized(ctx, _ =>
+            Results.Ok(new { code = RandomToken(4), expiresInSeconds = 600 })));
 
         app.MapPost("api/account/change-password", (HttpContext ctx, PasswordChange body) => Authorized(ctx, account =>
         {
-            if (!PasswordMatches(account, body.CurrentPassword))
+            if (account.Password != body.CurrentPassword)
                 return Error(400, "Текущий пароль указан неверно.");
             if (Invalid(("newPassword", PasswordError(body.NewPassword))) is { } invalid)
                 return invalid;
-            SetPassword(account, body.NewPassword!);
+            account.Password = body.NewPassword!;
             store.RevokeTokens(account);
             return Results.Ok(new { token = store.IssueToken(account) });
         }));
 
         app.MapPost("api/account/delete", (HttpContext ctx, PasswordBody body) => Authorized(ctx, account =>
         {
-            if (!PasswordMatches(account, body.Password))
+            if (account.Password != body.Password)
                 return Error(400, "Неверный пароль.");
             store.RevokeTokens(account);
             store.Accounts.Remove(account.Email);
             return Results.Ok(new { });
         }));
 
-        app.MapPost("api/account/web-login-link", (HttpContext ctx) => Authorized(ctx, account =>
-        {
-            var code = RandomToken(16);
-            store.WebLogins[code] = account;
-            return Results.Ok(new { url = $"{ctx.Request.Scheme}://{ctx.Request.Host}/web/login?code={code}" });
-        }));
-
-        // The site side of a web sign-in link: one use per link.
-        app.MapGet("web/login", (string code) => Anonymous(() =>
-            store.WebLogins.Remove(code, out var account)
-                ? Results.Text($"Вы вошли на сайт как {account.Email}.")
-                : Results.Text("Ссылка для входа устарела.", statusCode: 400)));
+        // The site that takes this link (the app opens it in the browser) is not part of the stand-in.
+        app.MapPost("api/account/web-login-link", (HttpContext ctx) => Authorized(ctx, _ =>
+            Results.Ok(new { url = "https://doberman.invalid/login?code=" + RandomToken(16) })));
 
         app.MapPost("api/account/support-report", (HttpContext ctx, ReportBody body) => Authorized(ctx, account =>
         {
@@ -242,7 +232,7 @@ public sealed class Backend
             return Results.Ok(new { });
         }));
 
-        app.MapGet("api/app/config", () => Results.Text(Beside("appconfig.json"), "application/json"));
+        app.MapGet("api/app/config", () => Results.Json(Beside("appconfig.json")));
 
         app.MapGet("api/account/referral", (HttpContext ctx) => Authorized(ctx, account => Results.Ok(new
         {
@@ -280,7 +270,7 @@ public sealed class Backend
                 }, statusCode: 409);
             return Results.Ok(new
             {
-                servers = JsonNode.Parse(Beside("servers.json")),
+                servers = Beside("servers.json"),
                 expiresAt = account.ExpiresAt,
                 provisionedAt = account.ProvisionedAt,
             });

@@ -3,7 +3,6 @@
 // paywall: only GrantAccess and IssueRedeemCode, called in-process by a test, give access; no HTTP
 // route calls them.
 using System.Security.Cryptography;
-using System.Text;
 
 namespace DalroTo.Api;
 
@@ -14,8 +13,6 @@ public sealed record ConnectEvent(
 
 public sealed class BackendStore
 {
-    public const int DefaultMaxDevices = 3;
-
     internal sealed class Device
     {
         public Guid Id { get; } = Guid.NewGuid();
@@ -28,15 +25,14 @@ public sealed class BackendStore
     internal sealed class Account
     {
         public required string Email { get; set; }
-        public required byte[] Salt { get; set; }
-        public required byte[] Hash { get; set; }
+        public required string Password { get; set; }
         public bool Confirmed { get; set; }
         public string? ConfirmCode { get; set; }
         public string? ResetCode { get; set; }
         public string PlanType { get; set; } = "none";
         public DateTimeOffset? ExpiresAt { get; set; }
         public DateTimeOffset? ProvisionedAt { get; set; }
-        public int MaxDevices { get; set; } = DefaultMaxDevices;
+        public int MaxDevices { get; set; } = 3;
         public List<Device> Devices { get; } = new();
         public string ReferralCode { get; } = RandomToken(4);
         public bool HasAccess => ExpiresAt > DateTimeOffset.UtcNow;
@@ -46,8 +42,6 @@ public sealed class BackendStore
     internal readonly Dictionary<string, Account> Accounts = new();
     internal readonly Dictionary<string, Account> Tokens = new();
     internal readonly Dictionary<string, int> RedeemCodes = new();
-    internal readonly Dictionary<string, Account> TelegramCodes = new();
-    internal readonly Dictionary<string, Account> WebLogins = new();
     readonly List<SupportReport> _reports = new();
     readonly List<ConnectEvent> _events = new();
     readonly Dictionary<string, string> _lastCode = new();
@@ -100,18 +94,6 @@ public sealed class BackendStore
     internal static string Normalize(string? email) => (email ?? "").Trim().ToLowerInvariant();
 
     internal static string RandomToken(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes));
-
-    internal static byte[] HashPassword(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, 100_000, HashAlgorithmName.SHA256, 32);
-
-    internal static bool PasswordMatches(Account account, string? password) =>
-        CryptographicOperations.FixedTimeEquals(HashPassword(password ?? "", account.Salt), account.Hash);
-
-    internal static void SetPassword(Account account, string password)
-    {
-        account.Salt = RandomNumberGenerator.GetBytes(16);
-        account.Hash = HashPassword(password, account.Salt);
-    }
 
     internal string IssueToken(Account account)
     {
