@@ -17,7 +17,6 @@ public sealed class HostApp : IPlatformApplication
     private static readonly MethodInfo SendTapped =
         typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-    private readonly HashSet<Shell> _hooked = new();
     private MauiContext _context = null!;
     private List<HostInput> _inputs = new();
 
@@ -35,9 +34,6 @@ public sealed class HostApp : IPlatformApplication
 
     /// <summary>The dialog the app shows, if any; the next command line answers it.</summary>
     public HostDialogs Dialogs { get; } = new();
-
-    /// <summary>Inputs of the last drawn page, by number.</summary>
-    public IReadOnlyList<HostInput> Inputs => _inputs;
 
     public bool HasQuit { get; private set; }
 
@@ -58,11 +54,10 @@ public sealed class HostApp : IPlatformApplication
             handler.SetMauiContext(host._context);
             window.Handler = handler;
             host.Window = window;
-            window.ModalPushed += (_, _) => host.Attach();
-            window.ModalPopped += (_, _) => host.Attach();
-            window.PropertyChanged += (_, e) =>
+            // CurrentState changes with every navigation, also where Navigated is not raised.
+            host.Shell.PropertyChanged += (_, e) =>
             {
-                if (e.PropertyName == nameof(Window.Page))
+                if (e.PropertyName == nameof(Shell.CurrentState))
                 {
                     host.Attach();
                 }
@@ -76,17 +71,8 @@ public sealed class HostApp : IPlatformApplication
         return host;
     }
 
-    /// <summary>The page on screen: the top modal page, else the shell's or navigation page's current one.</summary>
-    public Page CurrentPage => HostPlatform.Invoke(() =>
-    {
-        var page = Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page!;
-        return page switch
-        {
-            Shell shell => shell.CurrentPage ?? shell,
-            NavigationPage navigation => navigation.CurrentPage ?? navigation,
-            _ => page,
-        };
-    });
+    /// <summary>The window's page: the app's shell.</summary>
+    private Shell Shell => (Shell)Window.Page!;
 
     /// <summary>The current page as text (or the open dialog's text), numbering its inputs.</summary>
     public string Render()
@@ -98,7 +84,7 @@ public sealed class HostApp : IPlatformApplication
         return HostPlatform.Invoke(() =>
         {
             Attach();
-            var draw = PageText.Draw(Window, CurrentPage);
+            var draw = PageText.Draw(Shell);
             _inputs = draw.Inputs;
             return draw.Text;
         });
@@ -137,39 +123,17 @@ public sealed class HostApp : IPlatformApplication
         return note + Render();
     }
 
-    private void Settle() => HostPlatform.Dispatcher.RunUntilIdle(null, () => Dialogs.IsOpen);
+    private void Settle() => HostPlatform.Dispatcher.RunUntilIdle(() => Dialogs.IsOpen);
 
     // Gives each page that appears its stub handler and the shell's current tab its page.
     private void Attach()
     {
-        if (Window.Page is null)
+        Ensure(Shell);
+        if (Shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
         {
-            return;
+            Ensure(content.GetOrCreateContent());
         }
-        Ensure(Window.Page);
-        if (Window.Page is Shell shell)
-        {
-            if (_hooked.Add(shell))
-            {
-                // CurrentState changes with every navigation, also where Navigated is not raised.
-                shell.PropertyChanged += (_, e) =>
-                {
-                    if (e.PropertyName == nameof(Shell.CurrentState))
-                    {
-                        Attach();
-                    }
-                };
-            }
-            if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
-            {
-                Ensure(content.GetOrCreateContent());
-            }
-            foreach (var page in shell.Navigation.NavigationStack.OfType<Page>())
-            {
-                Ensure(page);
-            }
-        }
-        foreach (var page in Window.Navigation.ModalStack)
+        foreach (var page in Shell.Navigation.NavigationStack.OfType<Page>())
         {
             Ensure(page);
         }
@@ -185,21 +149,15 @@ public sealed class HostApp : IPlatformApplication
         }
     }
 
+    // An element by its number, else by its caption: the same text first, then one that holds it.
     private string? Act(string argument, Func<HostInput, string?> action)
     {
-        var input = Find(argument, i => i.Caption);
+        var input = int.TryParse(argument, NumberStyles.None, CultureInfo.InvariantCulture, out var number)
+            ? _inputs.FirstOrDefault(i => i.Number == number)
+            : argument.Length == 0 ? null
+            : _inputs.FirstOrDefault(i => string.Equals(i.Caption, argument, StringComparison.OrdinalIgnoreCase))
+              ?? _inputs.FirstOrDefault(i => i.Caption.Contains(argument, StringComparison.OrdinalIgnoreCase));
         return input is null ? $"no element \"{argument}\"\n" : HostPlatform.Invoke(() => action(input));
-    }
-
-    private HostInput? Find(string argument, Func<HostInput, string> caption)
-    {
-        if (int.TryParse(argument, NumberStyles.None, CultureInfo.InvariantCulture, out var number))
-        {
-            return _inputs.FirstOrDefault(i => i.Number == number);
-        }
-        return argument.Length == 0 ? null
-            : _inputs.FirstOrDefault(i => string.Equals(caption(i), argument, StringComparison.OrdinalIgnoreCase))
-              ?? _inputs.FirstOrDefault(i => caption(i).Contains(argument, StringComparison.OrdinalIgnoreCase));
     }
 
     private static string? Tap(HostInput input)
@@ -217,20 +175,6 @@ public sealed class HostApp : IPlatformApplication
                 foreach (var tap in input.Element.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
                 {
                     SendTapped.Invoke(tap, [input.Element, null]);
-                }
-                return null;
-            case "row":
-                var list = (SelectableItemsView)input.Element.Parent;
-                if (list.SelectionMode == SelectionMode.Multiple)
-                {
-                    if (!list.SelectedItems.Remove(input.Item!))
-                    {
-                        list.SelectedItems.Add(input.Item!);
-                    }
-                }
-                else
-                {
-                    list.SelectedItem = input.Item;
                 }
                 return null;
             case "switch" or "check":
@@ -278,11 +222,6 @@ public sealed class HostApp : IPlatformApplication
                 .Where(i => i.Caption.Length > 0 && argument.StartsWith(i.Caption + " ", StringComparison.OrdinalIgnoreCase))
                 .MaxBy(i => i.Caption.Length);
             text = input is null ? string.Empty : argument[(input.Caption.Length + 1)..];
-            if (input is null && space > 0)
-            {
-                input = entries.FirstOrDefault(i => i.Caption.Contains(argument[..space], StringComparison.OrdinalIgnoreCase));
-                text = argument[(space + 1)..];
-            }
         }
         if (input is null)
         {
@@ -296,30 +235,16 @@ public sealed class HostApp : IPlatformApplication
         return null;
     }
 
-    // A tab by its route or title; any other route is pushed, as Shell.GoToAsync does.
+    // A tab by its route; any other route is pushed, as Shell.GoToAsync does.
     private string? Tab(string route)
     {
-        if (Window.Page is not Shell shell)
-        {
-            return "no tabs\n";
-        }
-        var tab = PageText.Tabs(shell).FirstOrDefault(t =>
-            string.Equals(t.Route, route, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(t.Section.Title, route, StringComparison.OrdinalIgnoreCase));
-        var going = HostPlatform.Invoke(() => shell.GoToAsync(tab.Section is null ? route : "//" + tab.Route));
+        var tab = PageText.Tabs(Shell).FirstOrDefault(t => string.Equals(t.Route, route, StringComparison.OrdinalIgnoreCase));
+        var going = HostPlatform.Invoke(() => Shell.GoToAsync(tab.Section is null ? route : "//" + tab.Route));
         Settle();
         return going.IsFaulted ? going.Exception!.InnerException!.Message + "\n" : null;
     }
 
-    private string? Back()
-    {
-        if (Window.Navigation.ModalStack.Count > 0 && Window.Page is not Shell)
-        {
-            Window.Navigation.PopModalAsync();
-            return null;
-        }
-        return Window.Page?.SendBackButtonPressed() == true ? null : "nothing to go back to\n";
-    }
+    private string? Back() => Shell.SendBackButtonPressed() ? null : "nothing to go back to\n";
 
     private string? Wait(string argument)
     {

@@ -73,10 +73,6 @@ internal sealed class HostDeviceDisplay : IDeviceDisplay
 
 internal sealed class HostConnectivity : IConnectivity
 {
-    public HostConnectivity() =>
-        NetworkChange.NetworkAddressChanged += (_, _) =>
-            ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
-
     private static IEnumerable<NetworkInterface> Up() =>
         NetworkInterface.GetAllNetworkInterfaces().Where(n =>
             n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
@@ -91,7 +87,7 @@ internal sealed class HostConnectivity : IConnectivity
 
     public NetworkAccess NetworkAccess => Up().Any() ? NetworkAccess.Internet : NetworkAccess.Local;
 
-    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
+    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
 }
 
 /// <summary>A desktop has no vibration motor.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the Windows host: the UI thread of WinUI. One thread runs a queue of work items and
 // timers; its SynchronizationContext brings awaits back to it, as WinUI's dispatcher queue does.
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using Microsoft.Maui.Dispatching;
@@ -17,9 +16,6 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
     private bool _busy;
     private long _lastWork;
     private int _pendingAsync;
-
-    /// <summary>Exceptions that escaped a work item (on Windows they would end the app).</summary>
-    public ConcurrentQueue<Exception> Faults { get; } = new();
 
     public HostDispatcher()
     {
@@ -93,7 +89,7 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
             }
             catch (Exception e)
             {
-                Faults.Enqueue(e);
+                // On Windows it would end the app.
                 Console.Error.WriteLine("[host] unhandled exception on the UI thread: " + e);
             }
             lock (_gate)
@@ -109,17 +105,13 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
     }
 
     /// <summary>
-    /// Waits until the UI queue is empty and has stayed quiet a moment (longer while async void
-    /// handlers are still running), until the limit (default 10 s), or until `until` holds.
+    /// Waits from another thread until the UI queue is empty and has stayed quiet a moment (longer
+    /// while async void handlers are still running), at most 10 s, or until `until` holds.
     /// Timer ticks do not count as work.
     /// </summary>
-    public void RunUntilIdle(TimeSpan? limit = null, Func<bool>? until = null)
+    public void RunUntilIdle(Func<bool>? until = null)
     {
-        if (!IsDispatchRequired)
-        {
-            throw new InvalidOperationException("RunUntilIdle waits for the UI thread and cannot run on it.");
-        }
-        var end = _clock.ElapsedMilliseconds + (long)(limit ?? TimeSpan.FromSeconds(10)).TotalMilliseconds;
+        var end = _clock.ElapsedMilliseconds + 10_000;
         lock (_gate)
         {
             // Work dispatched just before this call counts as fresh activity.
@@ -162,9 +154,6 @@ public sealed class HostDispatcher : IDispatcher, IDispatcherProvider
     }
 
     public void Invoke(Action work) => Invoke(() => { work(); return true; });
-
-    /// <summary>Starts async work on the UI thread; the task ends when that work ends.</summary>
-    public Task InvokeAsync(Func<Task> work) => Invoke(work);
 
     private sealed class HostSynchronizationContext : SynchronizationContext
     {

@@ -18,9 +18,6 @@ public static class HostPlatform
     /// <summary>The UI thread's dispatcher (set by Install).</summary>
     public static HostDispatcher Dispatcher => _dispatcher ?? throw new InvalidOperationException("HostPlatform.Install() first.");
 
-    /// <summary>The DOBERMAN_DATA folder (set by Install).</summary>
-    public static string DataDirectory { get; private set; } = string.Empty;
-
     /// <summary>
     /// Installs the platform services, kept in DOBERMAN_DATA (default: Doberman under the user's local
     /// app data), and the one-thread dispatcher. Later calls do nothing.
@@ -33,18 +30,15 @@ public static class HostPlatform
             {
                 return;
             }
-            var data = Environment.GetEnvironmentVariable("DOBERMAN_DATA");
-            if (string.IsNullOrEmpty(data))
-            {
-                var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                data = Path.Combine(string.IsNullOrEmpty(local) ? Path.GetTempPath() : local, "Doberman");
-            }
-            DataDirectory = Directory.CreateDirectory(data).FullName;
+            var data = Environment.GetEnvironmentVariable("DOBERMAN_DATA") is { Length: > 0 } set
+                ? set
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Doberman");
+            data = Directory.CreateDirectory(data).FullName;
 
-            SetInternal(typeof(Preferences), "SetDefault", new HostPreferences(DataDirectory));
-            SetInternal(typeof(SecureStorage), "SetDefault", new HostSecureStorage(Path.Combine(DataDirectory, "securestorage.json")));
-            SetInternal(typeof(FileSystem), "SetCurrent", new HostFileSystem(DataDirectory));
-            SetInternal(typeof(Clipboard), "SetDefault", new HostClipboard(Path.Combine(DataDirectory, "clipboard.txt")));
+            SetInternal(typeof(Preferences), "SetDefault", new HostPreferences(Path.Combine(data, "preferences.json")));
+            SetInternal(typeof(SecureStorage), "SetDefault", new HostSecureStorage(Path.Combine(data, "securestorage.json")));
+            SetInternal(typeof(FileSystem), "SetCurrent", new HostFileSystem(data));
+            SetInternal(typeof(Clipboard), "SetDefault", new HostClipboard(Path.Combine(data, "clipboard.txt")));
             SetInternal(typeof(AppInfo), "SetCurrent", new HostAppInfo());
             SetInternal(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
             SetInternal(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());
@@ -63,7 +57,7 @@ public static class HostPlatform
     }
 
     /// <summary>Waits until the UI queue is idle (see HostDispatcher.RunUntilIdle).</summary>
-    public static void RunUntilIdle(TimeSpan? limit = null) => Dispatcher.RunUntilIdle(limit);
+    public static void RunUntilIdle() => Dispatcher.RunUntilIdle();
 
     /// <summary>Runs work on the UI thread and waits for it.</summary>
     public static T Invoke<T>(Func<T> work) => Dispatcher.Invoke(work);
@@ -71,7 +65,7 @@ public static class HostPlatform
     public static void Invoke(Action work) => Dispatcher.Invoke(work);
 
     /// <summary>Starts async work on the UI thread; the task ends when it ends.</summary>
-    public static Task InvokeAsync(Func<Task> work) => Dispatcher.InvokeAsync(work);
+    public static Task InvokeAsync(Func<Task> work) => Dispatcher.Invoke(work);
 
     // MAUI's setters for these are internal: the platform's own startup calls them.
     private static void SetInternal(Type type, string setter, object implementation) =>

@@ -69,54 +69,26 @@ internal sealed class JsonFileMap
         File.WriteAllText(_path, JsonSerializer.Serialize(_values, new JsonSerializerOptions { WriteIndented = true }));
 }
 
+/// <summary>The app keeps strings, numbers and booleans, in the default shared name only.</summary>
 internal sealed class HostPreferences : IPreferences
 {
-    private readonly string _folder;
-    private readonly Dictionary<string, JsonFileMap> _files = new();
+    private readonly JsonFileMap _map;
 
-    public HostPreferences(string folder) => _folder = folder;
+    public HostPreferences(string path) => _map = new JsonFileMap(path);
 
-    private JsonFileMap File(string? sharedName)
-    {
-        lock (_files)
-        {
-            var name = string.IsNullOrEmpty(sharedName) ? "preferences.json" : $"preferences.{sharedName}.json";
-            if (!_files.TryGetValue(name, out var map))
-            {
-                _files[name] = map = new JsonFileMap(Path.Combine(_folder, name));
-            }
-            return map;
-        }
-    }
+    public bool ContainsKey(string key, string? sharedName = null) => _map.Get(key) is not null;
 
-    public bool ContainsKey(string key, string? sharedName = null) => File(sharedName).Get(key) is not null;
+    public void Remove(string key, string? sharedName = null) => _map.Remove(key);
 
-    public void Remove(string key, string? sharedName = null) => File(sharedName).Remove(key);
-
-    public void Clear(string? sharedName = null) => File(sharedName).Clear();
+    public void Clear(string? sharedName = null) => _map.Clear();
 
     public void Set<T>(string key, T value, string? sharedName = null) =>
-        File(sharedName).Set(key, value switch
-        {
-            null => null,
-            DateTime d => d.ToBinary().ToString(CultureInfo.InvariantCulture),
-            DateTimeOffset d => d.ToString("O", CultureInfo.InvariantCulture),
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => value.ToString(),
-        });
+        _map.Set(key, value is null ? null : Convert.ToString(value, CultureInfo.InvariantCulture));
 
-    public T Get<T>(string key, T defaultValue, string? sharedName = null)
-    {
-        var raw = File(sharedName).Get(key);
-        if (raw is null)
-        {
-            return defaultValue;
-        }
-        object value = typeof(T) == typeof(DateTime) ? DateTime.FromBinary(long.Parse(raw, CultureInfo.InvariantCulture))
-            : typeof(T) == typeof(DateTimeOffset) ? DateTimeOffset.Parse(raw, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
-            : Convert.ChangeType(raw, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
-        return (T)value;
-    }
+    public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
+        _map.Get(key) is { } raw
+            ? (T)Convert.ChangeType(raw, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture)
+            : defaultValue;
 }
 
 internal sealed class HostSecureStorage : ISecureStorage
@@ -167,14 +139,9 @@ internal sealed class HostClipboard : IClipboard
 
     public bool HasText => File.Exists(_path) && new FileInfo(_path).Length > 0;
 
-    public event EventHandler<EventArgs>? ClipboardContentChanged;
+    public event EventHandler<EventArgs>? ClipboardContentChanged { add { } remove { } }
 
-    public Task SetTextAsync(string? text)
-    {
-        File.WriteAllText(_path, text ?? string.Empty);
-        ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
-        return Task.CompletedTask;
-    }
+    public Task SetTextAsync(string? text) => File.WriteAllTextAsync(_path, text ?? string.Empty);
 
     public Task<string?> GetTextAsync() => Task.FromResult(HasText ? File.ReadAllText(_path) : null);
 }

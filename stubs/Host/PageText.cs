@@ -9,7 +9,7 @@ using Microsoft.Maui.Controls;
 namespace DalroTo.Host;
 
 /// <summary>An element of the last drawn page that takes input.</summary>
-public sealed record HostInput(int Number, string Kind, string Caption, View Element, object? Item = null);
+internal sealed record HostInput(int Number, string Kind, string Caption, View Element);
 
 internal sealed class PageText
 {
@@ -22,18 +22,12 @@ internal sealed class PageText
 
     public string Text => _text.ToString();
 
-    public static PageText Draw(Window window, Page page)
+    public static PageText Draw(Shell shell)
     {
         var draw = new PageText();
-        if (window.Page is Shell shell)
-        {
-            var tabs = Tabs(shell);
-            if (tabs.Count > 1)
-            {
-                draw.Line(0, "tabs: " + string.Join(" | ", tabs.Select(t =>
-                    $"{t.Section.Title} [{t.Route}]{(shell.CurrentItem?.CurrentItem == t.Section ? "*" : "")}")));
-            }
-        }
+        var page = shell.CurrentPage;
+        draw.Line(0, "tabs: " + string.Join(" | ", Tabs(shell).Select(t =>
+            $"{t.Section.Title} [{t.Route}]{(shell.CurrentItem?.CurrentItem == t.Section ? "*" : "")}")));
         draw.Line(0, $"== {(string.IsNullOrWhiteSpace(page.Title) ? page.GetType().Name : page.Title)} ==");
         draw.Walk(page, 0, false);
         return draw;
@@ -101,9 +95,9 @@ internal sealed class PageText
 
     private void List(ItemsView list, int indent, bool quiet)
     {
-        if (list is StructuredItemsView { Header: { } header })
+        if (list is StructuredItemsView { Header: Element header })
         {
-            Part(header, indent, quiet);
+            Walk(header, indent, quiet);
         }
         var items = list.ItemsSource?.Cast<object>().ToList() ?? [];
         var rows = Rows.GetOrCreateValue(list);
@@ -111,11 +105,6 @@ internal sealed class PageText
         {
             rows.Remove(gone);
         }
-        if (items.Count == 0)
-        {
-            Part(list.EmptyView ?? list.EmptyViewTemplate?.CreateContent(), indent, quiet);
-        }
-        var selectable = list as SelectableItemsView;
         foreach (var item in items)
         {
             if (!rows.TryGetValue(item, out var row))
@@ -123,60 +112,30 @@ internal sealed class PageText
                 row = Row(list, item);
                 rows[item] = row;
             }
-            var caption = Texts(row) is { Length: > 0 } t ? t : item.ToString() ?? string.Empty;
-            if (selectable is { SelectionMode: not SelectionMode.None })
-            {
-                var selected = Equals(selectable.SelectedItem, item) || selectable.SelectedItems?.Contains(item) == true;
-                Input(indent + 1, "row", caption, row, $"row: {caption}{(selected ? " (selected)" : "")}", item);
-                Children(row, indent + 2, true);
-            }
-            else if (row.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            if (row.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
             {
                 Walk(row, indent + 1, quiet);
             }
             else
             {
-                Line(indent + 1, "- " + caption);
+                Line(indent + 1, "- " + Texts(row));
                 Children(row, indent + 2, true);
             }
-        }
-        if (list is StructuredItemsView { Footer: { } footer })
-        {
-            Part(footer, indent, quiet);
-        }
-    }
-
-    private void Part(object? part, int indent, bool quiet)
-    {
-        if (part is Element element)
-        {
-            Walk(element, indent, quiet);
-        }
-        else if (part is not null && part.ToString() is { Length: > 0 } text && !quiet)
-        {
-            Line(indent, text);
         }
     }
 
     private static View Row(ItemsView list, object item)
     {
-        var template = list.ItemTemplate is DataTemplateSelector selector
-            ? selector.SelectTemplate(item, list)
-            : list.ItemTemplate;
-        var view = template?.CreateContent() switch
-        {
-            View v => v,
-            _ => new Label { Text = item.ToString() },
-        };
+        var view = (View)list.ItemTemplate!.CreateContent();
         view.BindingContext = item;
         view.Parent = list;
         return view;
     }
 
-    private void Input(int indent, string kind, string caption, View element, string line, object? item = null)
+    private void Input(int indent, string kind, string caption, View element, string line)
     {
         var number = Inputs.Count + 1;
-        Inputs.Add(new HostInput(number, kind, caption, element, item));
+        Inputs.Add(new HostInput(number, kind, caption, element));
         Line(indent, $"[{number}] {line}{(element.IsEnabled ? "" : " (disabled)")}");
     }
 
@@ -220,8 +179,5 @@ internal sealed class PageText
         return string.Join(" · ", texts.Select(t => t.ReplaceLineEndings(" ").Trim()));
     }
 
-    private static string LabelText(Label label) =>
-        (label.FormattedText is { } formatted
-            ? string.Concat(formatted.Spans.Select(s => s.Text))
-            : label.Text ?? string.Empty).Trim();
+    private static string LabelText(Label label) => (label.Text ?? string.Empty).Trim();
 }
