@@ -69,6 +69,8 @@ public class SettingsTests
         split.SetModeCommand.Execute("Only");
         Assert.True(split.IsOnly);
         var main = AppServices.Get<MainViewModel>();
+        // A connect that another test's QuickConnect started on the shared model ends first.
+        for (int i = 0; i < 300 && main.IsConnecting; i++) await Task.Delay(100);
         HostPlatform.Invoke(() => main.ConnectCommand.Execute(null));
         HostPlatform.RunUntilIdle();
         split.SetModeCommand.Execute("Off");
