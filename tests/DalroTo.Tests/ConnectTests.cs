@@ -20,9 +20,7 @@ public sealed class NodeFixture : IDisposable
 
     public NodeFixture()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "node.json"))) dir = dir.Parent!;
-        _node = Process.Start(new ProcessStartInfo(Core, ["run", "-c", Path.Combine(dir.FullName, "stubs", "node.json")]) { RedirectStandardOutput = true })!;
+        _node = Process.Start(new ProcessStartInfo(Core, ["run", "-c", Path.Combine(TestEnvironment.Stubs, "node.json")]) { RedirectStandardOutput = true })!;
         _node.OutputDataReceived += (_, _) => { };
         _node.BeginOutputReadLine();
         for (int i = 0; i < 100 && !Accepts(24443); i++) Thread.Sleep(100);

@@ -3,7 +3,11 @@ using DalroTo.Host;
 using DalroTo.Interfaces;
 using DalroTo.Services;
 using DalroTo.ViewModels;
+using DalroTo.Views;
+using DalroTo.Views.Components;
 using DalroTo.WinUI;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
 using Xunit;
 
 namespace DalroTo.Tests;
@@ -54,6 +58,22 @@ public class SettingsTests
         Assert.Equal(["8.8.8.8", "8.8.4.4"], config["dns"]!["servers"]!.AsArray().Select(s => (string?)s));
         Assert.DoesNotContain(config["routing"]!["rules"]!.AsArray(), r => r!["domain"] is not null && (string?)r["outboundTag"] == "direct");
         (vm.RuDirect, vm.DebugLog, settings.Dns) = (true, false, "cloudflare");
+    }
+
+    [Fact]
+    public void StartWithWindowsSwitchKeepsTheSchedulerTask()
+    {
+        _ = AppServices.App;
+        var page = HostPlatform.Invoke(() => new SettingsPage());
+        var row = page.GetVisualTreeDescendants().OfType<ToggleRow>().First(r => r.LabelText == "Запускать вместе с Windows");
+        var toggle = row.GetVisualTreeDescendants().OfType<Switch>().Single();
+
+        HostPlatform.Invoke(() => toggle.IsToggled = true);
+        Assert.True(toggle.IsToggled);
+        Assert.True(NewSettingsViewModel().StartWithWindows);
+
+        HostPlatform.Invoke(() => toggle.IsToggled = false);
+        Assert.False(NewSettingsViewModel().StartWithWindows);
     }
 
     [Fact]

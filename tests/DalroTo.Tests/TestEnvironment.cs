@@ -20,6 +20,8 @@ public static class TestEnvironment
     public const string Password = "password1";
 
     public static string DataDirectory { get; private set; } = "";
+    /// <summary>The checkout's stubs/ folder.</summary>
+    public static readonly string Stubs = FindStubs(new DirectoryInfo(AppContext.BaseDirectory));
     public static Backend Backend { get; private set; } = null!;
     public static BackendStore Store => Backend.Store;
 
@@ -30,6 +32,8 @@ public static class TestEnvironment
     {
         DataDirectory = Directory.CreateTempSubdirectory("doberman-tests-").FullName;
         Environment.SetEnvironmentVariable("DOBERMAN_DATA", DataDirectory);
+        // Windows' schtasks.exe, which DesktopAutostart runs, is stood in for by stubs/Host/schtasks.exe.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "Host") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -43,6 +47,9 @@ public static class TestEnvironment
         // must not leave the core holding the fixed ports: stop it as the app does on exit.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => ((WinUI.WindowsVpnService)AppServices.Get<Interfaces.IVpnService>()).StopOnExit();
     }
+
+    private static string FindStubs(DirectoryInfo dir) =>
+        File.Exists(Path.Combine(dir.FullName, "stubs", "node.json")) ? Path.Combine(dir.FullName, "stubs") : FindStubs(dir.Parent!);
 
     public static string NewEmail() => $"user{Guid.NewGuid():N}@test.example";
 
