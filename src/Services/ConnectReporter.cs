@@ -76,9 +76,10 @@ public sealed class ConnectReporter
                 lock (Gate)
                 {
                     var q = Load();
-                    // Removes by record value equality, so events queued after the batch was read
-                    // are kept even if the queue was trimmed meanwhile.
-                    q.RemoveAll(batch.Contains);
+                    // Removes each sent event once, by record value equality, so events queued
+                    // after the batch was read are kept even if the queue was trimmed meanwhile.
+                    foreach (var sent in batch)
+                        q.Remove(sent);
                     Save(q);
                 }
             }

@@ -162,7 +162,7 @@ public sealed record ProxyLink(
             var root = document.RootElement;
             // The fallback applies only when the key is absent. An empty string stays empty.
             // Numbers such as "port": 443 come through as their raw text.
-            string Text(string key, string fallback = "") => root.TryGetProperty(key, out var value)
+            string Text(string key, string fallback = "") => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(key, out var value)
                 ? value.ToString().Trim()
                 : fallback;
             var host = Text("add");

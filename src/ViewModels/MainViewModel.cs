@@ -1151,6 +1151,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             NodeProbeResult node = await Task.WhenAny(nodeProbe, Task.Delay(TimeSpan.FromSeconds(6), ct)) == nodeProbe
                 ? await nodeProbe
                 : new NodeProbeResult(false, 0, false, null, "проверка не завершилась");
+            ct.ThrowIfCancellationRequested();
             // No TCP means Unreachable, TCP without TLS means Dropped, and both working means the
             // server itself refused this client (Rejected).
             lastFailure = !node.TcpOk ? FailureKind.Unreachable : !node.TlsOk ? FailureKind.Dropped : FailureKind.Rejected;
@@ -1199,6 +1200,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 delay = await Task.WhenAny(probeTask, Task.Delay(CoreProbeCap, ct)) == probeTask
                     ? await probeTask
                     : -1;
+                ct.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException)
             {

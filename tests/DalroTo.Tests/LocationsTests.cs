@@ -38,6 +38,13 @@ public class LocationsTests
         await CatalogTests.WithBackendFile("servers.json", servers, () =>
         {
             Run(() => vm.RefreshCommand.Execute(null));
+            // On the page, the country's expand button shows and hides its servers.
+            var app = AppServices.App;
+            if (app.Render().Contains("== OnboardingPage =="))
+                app.Execute("tap Пропустить");
+            Assert.DoesNotContain("Германия 2", app.Execute("tab servers"));
+            Assert.Contains("Германия 2", app.Execute("tap ▾"));
+            Assert.DoesNotContain("Германия 2", app.Execute("tap ▴"));
             return Task.CompletedTask;
         });
 
