@@ -266,12 +266,16 @@ public sealed class AuthApiClient
         using var client = await CreateAuthorizedClientAsync();
         // Короткий таймаут: зависший запрос не должен надолго задерживать вызывающего.
         client.Timeout = TimeSpan.FromSeconds(8);
-        var response = await client.PostAsync("api/account/web-login-link", content: null);
-        if (!response.IsSuccessStatusCode)
-            return null;
-        using var document = System.Text.Json.JsonDocument.Parse(
-            await response.Content.ReadAsStringAsync());
-        return document.RootElement.TryGetProperty("url", out var url) ? url.GetString() : null;
+        try
+        {
+            var response = await client.PostAsync("api/account/web-login-link", content: null);
+            if (!response.IsSuccessStatusCode)
+                return null;
+            using var document = System.Text.Json.JsonDocument.Parse(
+                await response.Content.ReadAsStringAsync());
+            return document.RootElement.TryGetProperty("url", out var url) ? url.GetString() : null;
+        }
+        catch { return null; /* таймаут, нет сети или ответ не JSON */ }
     }
 
     public sealed record SupportReportResult(bool TelegramLinked, string Email);
