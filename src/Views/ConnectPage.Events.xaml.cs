@@ -4,21 +4,21 @@ namespace DalroTo.Views;
 
 public partial class ConnectPage : ContentPage
 {
-    private void OnDeviceStateChanged(object? sender, EventArgs e)
+    private void OnStatsUpdated(object? sender, EventArgs e)
     {
         // Skips redrawing while the graph is hidden.
         if (GraphView.IsVisible)
             GraphView.Invalidate();
     }
 
-    private void OnNoLocationsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    private void OnServersChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         // Collection-changed events may be raised off the UI thread, so the picker rebuild is
         // marshalled to the main thread before touching controls.
         MainThread.BeginInvokeOnMainThread(FillQuickCountries);
     }
 
-    private void OnDotNetEnvChanged(object? sender, EventArgs e)
+    private void OnSelectionChanged(object? sender, EventArgs e)
     {
         MainThread.BeginInvokeOnMainThread(FillQuickCountries);
     }

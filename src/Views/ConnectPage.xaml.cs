@@ -25,7 +25,7 @@ public partial class ConnectPage : ContentPage
 		_graph.Down = _vm.DownHistory;
 		_graph.Up = _vm.UpHistory;
 		_vm.PropertyChanged += OnVmChanged;
-		_vm.StatsUpdated += OnDeviceStateChanged;
+		_vm.StatsUpdated += OnStatsUpdated;
 		var show = Microsoft.Maui.Storage.Preferences.Default.Get("ShowSpeedGraph", false);
 		ShowGraph(show);
 		ReadyGrid.SizeChanged += OnReadyGridSizeChanged;
@@ -33,8 +33,8 @@ public partial class ConnectPage : ContentPage
 		if (DeviceInfo.Platform == DevicePlatform.WinUI)
 		{
 			QuickBlock.IsVisible = true;
-			_vm.Catalog.Servers.CollectionChanged += OnNoLocationsChanged;
-			_vm.Catalog.SelectionChanged += OnDotNetEnvChanged;
+			_vm.Catalog.Servers.CollectionChanged += OnServersChanged;
+			_vm.Catalog.SelectionChanged += OnSelectionChanged;
 			MainScroll.SizeChanged += OnSizeChanged;
 			FillQuickCountries();
 		}
