@@ -228,7 +228,7 @@ public partial class ServersPage : ContentPage
             SelectionMode = SelectionMode.None,
             Header = listHeader,
             Footer = new BoxView { HeightRequest = 16, Color = Colors.Transparent },
-            ItemTemplate = new DataTemplate(LoadDataTemplate),
+            ItemTemplate = new DataTemplate(LoadCountryTemplate),
         };
         ServersList.SetBinding(ItemsView.ItemsSourceProperty, "Countries");
 

@@ -10,7 +10,7 @@ public partial class ServersPage : ContentPage
     /// Builds the row for one country group: row 0 holds the header cells, row 1 holds the server
     /// list that shows only while the group is expanded.
     /// </summary>
-    private View LoadDataTemplate()
+    private View LoadCountryTemplate()
     {
         var layout = new Grid
         {
