@@ -210,7 +210,7 @@ public sealed class VlessParserService
             {
                 ["tag"] = "http-in",
                 ["listen"] = "127.0.0.1",
-                ["port"] = 20809,
+                ["port"] = DesktopProxy.HttpPort,
                 ["protocol"] = "http",
                 ["sniffing"] = Sniffing()
             },
@@ -218,7 +218,7 @@ public sealed class VlessParserService
             {
                 ["tag"] = "socks-in",
                 ["listen"] = "127.0.0.1",
-                ["port"] = 20808,
+                ["port"] = DesktopProxy.SocksPort,
                 ["protocol"] = "socks",
                 ["settings"] = new JsonObject { ["udp"] = true },
                 ["sniffing"] = Sniffing()
@@ -227,7 +227,7 @@ public sealed class VlessParserService
         config["metrics"] = new JsonObject
         {
             ["tag"] = "metrics",
-            ["listen"] = "127.0.0.1:20886"
+            ["listen"] = $"127.0.0.1:{DesktopProxy.MetricsPort}"
         };
     }
 
@@ -307,11 +307,11 @@ public sealed class VlessParserService
             // VLESS and VMess nest users under vnext, while Trojan and Shadowsocks put the
             // credentials directly on the server entry under servers.
             case "vless":
-                var realUser = new JsonObject { ["id"] = link.UserId, ["encryption"] = link.Encryption };
+                var user = new JsonObject { ["id"] = link.UserId, ["encryption"] = link.Encryption };
                 // The flow key is written only when non-empty. It is never set for other schemes,
                 // because flow is forced empty above.
-                if (!string.IsNullOrEmpty(flow)) realUser["flow"] = flow;
-                server["users"] = new JsonArray { realUser };
+                if (!string.IsNullOrEmpty(flow)) user["flow"] = flow;
+                server["users"] = new JsonArray { user };
                 settings = new JsonObject { ["vnext"] = new JsonArray { server } };
                 break;
             case "vmess":
