@@ -114,7 +114,7 @@ public partial class ConnectPage : ContentPage
 		QuickCountries.Children.Add(QuickChip("Авто", null, "zap", cat.AutoServer,
 			() => cat.UseAutoServer()));
 		foreach (var group in cat.Servers.GroupBy(s => s.CountryKey)
-				.OrderBy(g => g.Key == "Добавленные вами" ? 1 : 0).ThenBy(g => g.Min(s => s.SortOrder)))
+				.OrderBy(g => g.Key == ServerModel.ImportedCountry ? 1 : 0).ThenBy(g => g.Min(s => s.SortOrder)))
 		{
 			var entries = group.ToList();
 			bool chosen = cat.SelectedCountry == group.Key

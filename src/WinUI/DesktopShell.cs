@@ -202,7 +202,7 @@ public static class DesktopShell
 		// Серверы группируются по странам; добавленные пользователем — последними,
 		// остальные в порядке каталога.
 		var groups = catalog.Servers.GroupBy(s => s.CountryKey)
-			.OrderBy(g => g.Key == "Добавленные вами" ? 1 : 0)
+			.OrderBy(g => g.Key == ServerModel.ImportedCountry ? 1 : 0)
 			.ThenBy(g => g.Min(s => s.SortOrder));
 		foreach (var group in groups)
 		{
