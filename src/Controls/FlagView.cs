@@ -50,7 +50,7 @@ public sealed class FlagView : ContentView
             // emoji label.
             if (code != null && Drawn.Contains(code))
             {
-                var flag = new Border
+                Content = new Border
                 {
                     StrokeShape = new RoundRectangle { CornerRadius = 4 },
                     StrokeThickness = 0,
@@ -64,7 +64,6 @@ public sealed class FlagView : ContentView
                         Aspect = Aspect.AspectFill
                     }
                 };
-                Content = flag;
                 return;
             }
         }

@@ -73,13 +73,13 @@ public sealed class RingDrawable : IDrawable
         if (Progress > 0.001f && !Spinning)
         {
             float start = 90f;
-            // sweep is passed as DrawArc's end angle. The arc starts at the top (90). For Progress
-            // 0.25 the end is 0, giving a quarter running clockwise to the right side.
-            float sweep = 90f - Math.Clamp(Progress, 0f, 1f) * 360f;
+            // The arc starts at the top (90). For Progress 0.25 the end is 0, giving a quarter
+            // running clockwise to the right side.
+            float end = 90f - Math.Clamp(Progress, 0f, 1f) * 360f;
             canvas.StrokeColor = ArcColor;
             canvas.StrokeSize = stroke;
             canvas.StrokeLineCap = LineCap.Round;
-            canvas.DrawArc(cx - r, cy - r, r * 2, r * 2, start, sweep, clockwise: true, closed: false);
+            canvas.DrawArc(cx - r, cy - r, r * 2, r * 2, start, end, clockwise: true, closed: false);
         }
 
         if (Spinning)
